@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using ESRI.ArcGIS.Client;
 using ESRI.ArcGIS.Client.Bing;
 using ESRI.ArcGIS.Client.Geometry;
-using Microsoft.Research.DynamicDataDisplay.ViewportRestrictions;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
 using LidarWare.LUCDUXClient;
 using LidarWare.Tools;
@@ -293,6 +292,7 @@ namespace PMTracer.TemporalAnalyst
             RawDatas = new ObservableDataSource<LidarRawData>();
             _dataLoader = DataLoaderBuilder.Build();
             _dataLoader.Dignostic = Properties.Settings.Default.Dignostic;
+            _dataLoader.ExtinctionCoefficientMethod = (ExtinctionCoefficientMethod) Properties.Settings.Default.DefaultExtMethod;
             if (_dataLoader == null)
             {
                 MessageBox.Show("Invalid data loader.");
@@ -310,6 +310,7 @@ namespace PMTracer.TemporalAnalyst
             // created, because the handler hands the loader to the new view.
             viewSelector.SelectedIndex = 0;
             
+            Proxy.Instance.ActiveStatuChanged += Instance_ActiveStatuChanged;
             Proxy.Instance.URLString = Properties.Settings.Default.TerminalAddress;
             Loaded += TermporalAnalystWindow_Loaded;
             _mapStyle.SelectedItem = TileLayer.LayerType.Road;
@@ -694,10 +695,11 @@ namespace PMTracer.TemporalAnalyst
                         var directories = Directory.GetDirectories(localMapPath);
                         for (int i = 0; i < directories.Length; i++)
                         {
+                            int count = i + 1;
                             Dispatcher.BeginInvoke(new Action(() =>
                                 {
                                     _messagePanel.Message = string.Format("清理旧版地图文件夹 ... {0}",
-                                                                          i + 1);
+                                                                          count);
                                 }));
                             // Folders whose names contain these map provider names are kept. Every
                             // other folder under the local map path is deleted recursively.
@@ -710,7 +712,10 @@ namespace PMTracer.TemporalAnalyst
                         Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 _messagePanel.Message = string.Format("清理旧版地图完成 ... ");
-                                System.Threading.Thread.Sleep(1000);
+                            }));
+                        System.Threading.Thread.Sleep(1000);
+                        Dispatcher.BeginInvoke(new Action(() =>
+                            {
                                 _messagePanel.Message = string.Empty;
                             }));
                     }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PMTracer.TemporalAnalyst
+{
+    public partial class App : Application
+    {
+    }
+}
