@@ -11,7 +11,7 @@ public enum AtmoTransmittanceMode { WholeProfile, FixedRange }
 [Flags]
 public enum Algrithm
 {
-    None = 0, RawData = 1 << 0, ExtCoeff = 1 << 1, AODProfile = 1 << 2, AtmoTrans = 1 << 3, MieScattering = 1 << 4,
+    RawData = 1 << 0, ExtCoeff = 1 << 1, AODProfile = 1 << 2, AtmoTrans = 1 << 3, MieScattering = 1 << 4,
     EAOD = 1 << 5, HorExtCoeff = 1 << 6, ExtCoeff_Alpha355 = 1 << 7, ExtCoeff_Alpha532 = 1 << 8, Visibility = 1 << 9,
     AtmoTrans_OneWay = 1 << 10, AtmoTrans_TwoWay = 1 << 11, AODSmooth = 1 << 12, AOD = 1 << 13, Visibility_Smooth = 1 << 14,
     AtmoTrans_OneWaySmooth = 1 << 15, AtmoTrans_TwoWaySmooth = 1 << 16, AtmoTrans532_OneWay = 1 << 17,

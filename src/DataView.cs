@@ -218,7 +218,7 @@ namespace PMTracer.TemporalAnalyst
             plot.Series.Clear();
             plot.TimeAxis = GraphProjection == GraphProjection.XTime;
             var selected = Results.LastOrDefault(r => r.Data.Time <= (SelectedData?.Time ?? DateTime.MaxValue));
-            foreach (var algrithm in Enum.GetValues<Algrithm>().Where(a => a != 0 && algrithms.HasFlag(a)))
+            foreach (var algrithm in Enum.GetValues<Algrithm>().Where(a => algrithms.HasFlag(a)))
             {
                 var series = new PlotSeries { Name = AlgrithmName(algrithm), Colors = GraphProjection == GraphProjection.XY ? new List<double>() : null };
                 foreach (var result in GraphProjection == GraphProjection.XLine ? new List<CaculatedData> { selected } : Results)
