@@ -87,7 +87,7 @@ namespace PMTracer.TemporalAnalyst
 
         private ComboBox Choice<T>(string path) where T : struct, Enum
         {
-            return Bind(new ComboBox { ItemsSource = Enum.GetValues<T>() }, System.Windows.Controls.Primitives.Selector.SelectedItemProperty, this, path);
+            return Bind(new ComboBox { ItemsSource = Enum.GetValues<T>() }, Selector.SelectedItemProperty, this, path);
         }
 
         private static T Bind<T>(T element, DependencyProperty property, object source, string path) where T : FrameworkElement
