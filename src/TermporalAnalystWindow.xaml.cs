@@ -313,7 +313,7 @@ namespace PMTracer.TemporalAnalyst
             Proxy.Instance.ActiveStatuChanged += Instance_ActiveStatuChanged;
             Proxy.Instance.URLString = Properties.Settings.Default.TerminalAddress;
             Loaded += TermporalAnalystWindow_Loaded;
-            _mapStyle.SelectedItem = TileLayer.LayerType.Road;
+            _mapStyle.SelectedItem = MapStyle.Color;
             // The map source combo gets SelectedIndex 0 in XAML before this handler is attached.
             // The call is made by hand so the tile layer source and UseMarsProjection match the
             // initial selection.
@@ -684,39 +684,50 @@ namespace PMTracer.TemporalAnalyst
         private void BtnClearLocalMapData_Click(object sender, RoutedEventArgs e)
         {
             // Deleting folders can take long, so it runs on a worker thread, and messages reach
-            // the panel through the dispatcher. Nothing happens when the registry key is missing.
+            // the panel through the dispatcher. Nothing happens when the registry key is missing; a
+            // failure (a missing path value, a locked folder) is shown in the panel.
             new System.Threading.Thread(new System.Threading.ParameterizedThreadStart((param) =>
                 {
-                    Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\AVORS");
-                    if (key != null)
+                    try
                     {
-                        string localMapPath = (string) key.GetValue("LocalMapPath");
-                        key.Close();
-                        var directories = Directory.GetDirectories(localMapPath);
-                        for (int i = 0; i < directories.Length; i++)
+                        Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\AVORS");
+                        if (key != null)
                         {
-                            int count = i + 1;
+                            string localMapPath = (string) key.GetValue("LocalMapPath");
+                            key.Close();
+                            var directories = Directory.GetDirectories(localMapPath);
+                            for (int i = 0; i < directories.Length; i++)
+                            {
+                                int count = i + 1;
+                                Dispatcher.BeginInvoke(new Action(() =>
+                                    {
+                                        _messagePanel.Message = string.Format("清理旧版地图文件夹 ... {0}",
+                                                                              count);
+                                    }));
+                                // Folders whose names contain these map provider names are kept. Every
+                                // other folder under the local map path is deleted recursively.
+                                if (directories[i].Contains("GoogleMap") || directories[i].Contains("AMap") || directories[i].Contains("BaiduMap")||directories[i].Contains("Tianditu"))
+                                {
+                                    continue;
+                                }
+                                Directory.Delete(directories[i], true);
+                            }
                             Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    _messagePanel.Message = string.Format("清理旧版地图文件夹 ... {0}",
-                                                                          count);
+                                    _messagePanel.Message = string.Format("清理旧版地图完成 ... ");
                                 }));
-                            // Folders whose names contain these map provider names are kept. Every
-                            // other folder under the local map path is deleted recursively.
-                            if (directories[i].Contains("GoogleMap") || directories[i].Contains("AMap") || directories[i].Contains("BaiduMap")||directories[i].Contains("Tianditu"))
-                            {
-                                continue;
-                            }
-                            Directory.Delete(directories[i], true);
+                            System.Threading.Thread.Sleep(1000);
+                            Dispatcher.BeginInvoke(new Action(() =>
+                                {
+                                    _messagePanel.Message = string.Empty;
+                                }));
                         }
+                    }
+                    catch (Exception ex)
+                    {
                         Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                _messagePanel.Message = string.Format("清理旧版地图完成 ... ");
-                            }));
-                        System.Threading.Thread.Sleep(1000);
-                        Dispatcher.BeginInvoke(new Action(() =>
-                            {
-                                _messagePanel.Message = string.Empty;
+                                _messagePanel.Message = string.Format("清理旧版地图失败 ... {0}", ex.Message);
                             }));
                     }
                 })).Start();
