@@ -23,18 +23,9 @@ namespace PMTracer.TemporalAnalyst
         private bool _contendLoaded = false;
         #region properties definitions
 
-        public static readonly DependencyProperty RawDatasProperty = DependencyProperty.Register("RawDatas",
-                                                                                                 typeof (
-                                                                                                     ObservableDataSource
-                                                                                                     <LidarRawData>),
-                                                                                                 typeof (
-                                                                                                     TermporalAnalystWindow
-                                                                                                     ),
-                                                                                                 new
-                                                                                                     FrameworkPropertyMetadata
-                                                                                                     (
-                                                                                                     (PropertyChangedCallback
-                                                                                                      ) null));
+        public static readonly DependencyProperty RawDatasProperty =
+            DependencyProperty.Register("RawDatas", typeof (ObservableDataSource<LidarRawData>),
+                                        typeof (TermporalAnalystWindow), new FrameworkPropertyMetadata(null));
 
         public ObservableDataSource<LidarRawData> RawDatas
         {
@@ -42,16 +33,9 @@ namespace PMTracer.TemporalAnalyst
             set { SetValue(RawDatasProperty, value); }
         }
 
-        public static readonly DependencyProperty SelectedDataProperty = DependencyProperty.Register("SelectedData",
-                                                                                                     typeof (
-                                                                                                         LidarRawData),
-                                                                                                     typeof (
-                                                                                                         TermporalAnalystWindow
-                                                                                                         ),
-                                                                                                     new FrameworkPropertyMetadata
-                                                                                                         ((
-                                                                                                          PropertyChangedCallback
-                                                                                                          ) null));
+        public static readonly DependencyProperty SelectedDataProperty =
+            DependencyProperty.Register("SelectedData", typeof (LidarRawData), typeof (TermporalAnalystWindow),
+                                        new FrameworkPropertyMetadata(null));
 
         public LidarRawData SelectedData
         {
