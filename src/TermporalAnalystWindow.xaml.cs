@@ -698,7 +698,7 @@ namespace PMTracer.TemporalAnalyst
                             }
                             Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    _messagePanel.Message = string.Format("清理旧版地图完成 ... ");
+                                    _messagePanel.Message = "清理旧版地图完成 ... ";
                                 }));
                             System.Threading.Thread.Sleep(1000);
                             Dispatcher.BeginInvoke(new Action(() =>
@@ -723,8 +723,7 @@ namespace PMTracer.TemporalAnalyst
         /// </summary>
         private void BtnCalculateOverlap_Click(object sender, RoutedEventArgs e)
         {
-            LidarOverlapTools.UIElement.OverlapControl dlg;
-            dlg = new LidarOverlapTools.UIElement.OverlapControl
+            var dlg = new LidarOverlapTools.UIElement.OverlapControl
                       {
                           SelectedData = SelectedData,
                           DataLoader = _dataLoader,
