@@ -494,7 +494,7 @@ namespace PMTracer.TemporalAnalyst
             _dataView.SetBinding(DataView.EnableRangeLimitProperty,
                                 new Binding {Path = new PropertyPath("IsChecked"), Source = enalbeRangeLimitation});
             _dataView.SetBinding(DataView.RangeLimitationProperty,
-                                new Binding {Path = new PropertyPath("Text"), Source = textBox});
+                                new Binding {Path = new PropertyPath("Text"), Source = txtRangeLimitation});
             _dataView.SetBinding(DataView.GraphProjectionProperty,
                                 new Binding {Path = new PropertyPath("SelectedItem"), Source = projectionSelector});
             _dataView.SetBinding(DataView.RawDatasProperty, new Binding { Path = new PropertyPath("RawDatas"), Source = this });
